@@ -216,7 +216,7 @@ namespace AcolyteNanachi
                 // Target priority: for anchors whose names start with Weapon, the donor's "Nanachi
                 // visual" bone named after the original transform; then the copied donor bone
                 // unless the anchor is Direct; otherwise the original locator transform.
-                Transform target = weapon && weaponBones.TryGetValue(anchor.Original.name, out Transform weaponBone) ? weaponBone : !anchor.Direct && copiedBones.TryGetValue(anchor.Donor, out Transform copiedBone) ? copiedBone : anchor.Original;
+                Transform target = weapon && weaponBones.TryGetValue(anchor.Original.name, out Transform weaponBone) ? weaponBone : !anchor.Direct && copiedBones.TryGetValue(Map(anchor.Name).Humanoid, out Transform copiedBone) ? copiedBone : anchor.Original;
                 // Exact anchors sit on their target with no offset or extra rotation.
                 bool exact = weapon || anchor.Direct || target == anchor.Original;
                 // The rest offset is scaled by the anchor's scale. For example, a RestOffset of
