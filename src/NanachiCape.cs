@@ -1013,6 +1013,9 @@ namespace AcolyteNanachi
                     byHost[jointIndex / ChainLength].Add(new Sample(jointIndex, raw.influences.ToArray()));
 
                     int nextFarthest = farthest;
+                    // The pick is at distance zero from itself, so every vertex before it in the
+                    // group is compared against that and not a stale distance.
+                    distance[farthest] = 0f;
                     for (int j = 0; j < group.Count; j++)
                     {
                         // distance holds each vertex's squared distance to its nearest chosen

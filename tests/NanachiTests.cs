@@ -184,6 +184,13 @@ public sealed class NanachiTests : IDisposable
     {
         var instance = SpawnWithSkin(body);
         var visual = instance.GetComponentInChildren<NanachiVisual>(true);
+        // Farthest-point sampling takes each joint's full share of the model's spread-out cape
+        // vertices, whichever group entry it picks first.
+        var cape = typeof(NanachiVisual).GetField("cape", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(visual)!;
+        var limits = (int[])cape.GetType().GetField("SamplesPerJoint", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var samples = ((Array)cape.GetType().GetField("samples", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(cape)!).Cast<Array>().SelectMany(side => side.Cast<object>());
+        var joints = samples.Select(sample => (int)sample.GetType().GetField("Joint", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(sample)!).ToArray();
+        for (var joint = 0; joint < 12; joint++) Assert.Equal(limits[joint % 6], joints.Count(item => item == joint));
         var moved = new[] { "head fur left 04", "head ear left 3", "tail 3" }.Select(name => Find(visual, name)).ToArray();
         var before = moved.Select(bone => bone.localRotation).ToArray();
         for (var frame = 0; frame < 60; frame++)
