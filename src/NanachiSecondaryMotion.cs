@@ -388,8 +388,8 @@ internal sealed class NanachiSecondaryMotion
                 var gallopYaw = (joint == 0 ? 1.2f : joint == 1 ? -2.5f : 4f) * (0.5f + 0.5f * Mathf.Sin(gallopTime - 0.7f));
                 // movementAmount cross-fades from the calm values to gallop terms that follow
                 // runPhase, each joint lagging by 0.85 rad.
-                yaw = Mathf.Lerp(yaw, gallopPitch, movementAmount);
-                pitch = Mathf.Lerp(pitch, gallopYaw, movementAmount);
+                yaw = Mathf.Lerp(yaw, gallopYaw, movementAmount);
+                pitch = Mathf.Lerp(pitch, gallopPitch, movementAmount);
                 // The expressive tail replaces both with a 4.8 s wag, which movementAmount
                 // cross-fades into larger run swings.
                 if (expressiveTail)
