@@ -185,6 +185,8 @@ namespace AcolyteNanachi {
             } catch (Exception e) {
                 NanachiItemDisplays.Restore(modelRoot.transform, host.transform);
                 visual?.RestoreWeapon();
+                // The host never became active, so OnDestroy will not dispose the cape contact.
+                visual?.capeContact?.Dispose();
                 host.transform.SetParent(null, false); Destroy(host);
                 Debug.LogError("Acolyte Nanachi could not attach its model: " + e); return false;
             }
