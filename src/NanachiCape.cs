@@ -164,9 +164,7 @@ namespace AcolyteNanachi
         /// chain joint or -1, and anchorSlots gives each other bone used by a sample one entry in
         /// anchorList.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct BuildScan { public int[] slots; public Dictionary<int, int> anchorSlots; public List<Transform> anchorList; public Transform[] skinBones; public Matrix4x4[] binds; }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct RawSample { public List<Influence> influences; public Vector3 vertex; }
         /// <summary>
         /// Returns null when any of these holds: the head, upper spine or pelvis bone is missing;
@@ -190,7 +188,7 @@ namespace AcolyteNanachi
             string[] armNames = { "Clavicle", "UpperArm", "Forearm", "Hand", "Finger22" };
             for (int side = 0; side < 2; side++)
             {
-                string use = side == 0 ? "left" : "right";
+                string sideName = side == 0 ? "left" : "right";
                 string armPrefix = Prefix + (side == 0 ? "L_" : "R_");
                 Transform parent = head;
                 for (int local = 0; local < ChainLength; local++)
@@ -199,7 +197,7 @@ namespace AcolyteNanachi
                     // direct child of the one before, and the first a child of the head, because
                     // ForwardKinematics rebuilds the chain from the recorded local offsets in this
                     // parent order.
-                    if (!donorBones.TryGetValue($"head fur {use} {local + 1:00}", out Transform joint)
+                    if (!donorBones.TryGetValue($"head fur {sideName} {local + 1:00}", out Transform joint)
                         || joint.parent != parent) return null;
                     joints[side * ChainLength + local] = joint;
                     parent = joint;
@@ -672,10 +670,10 @@ namespace AcolyteNanachi
         /// </summary>
         private Vector3 DisplayTarget(int joint)
         {
-            Vector3 coachman = RotationVector(correction[joint]);
-            if (joint == RightSecondJoint) return Vector3.Lerp(coachman, NaturalSecond, naturalRoute);
-            if (joint == RightThirdJoint) return Vector3.Lerp(coachman, NaturalThird, naturalRoute);
-            return coachman;
+            Vector3 correctionVector = RotationVector(correction[joint]);
+            if (joint == RightSecondJoint) return Vector3.Lerp(correctionVector, NaturalSecond, naturalRoute);
+            if (joint == RightThirdJoint) return Vector3.Lerp(correctionVector, NaturalThird, naturalRoute);
+            return correctionVector;
         }
 
         /// <summary>
@@ -759,14 +757,14 @@ namespace AcolyteNanachi
                 float scale = upAxis.magnitude;
                 // Two extra points, 0.29 and 0.19 local units to the left of the first and last
                 // weapon transforms, extend the shape beyond both ends.
-                Vector3 stanceBehind = worldToRoot.MultiplyPoint3x4(weapon[0].TransformPoint(Vector3.left * 0.29f));
-                Vector3 baseClearance = worldToRoot.MultiplyPoint3x4(weapon[6].TransformPoint(Vector3.left * 0.19f));
-                Add(stanceBehind, weaponPoints[0], 0.054f, upAxis, 0.065f, 0.095f);
+                Vector3 backEdge = worldToRoot.MultiplyPoint3x4(weapon[0].TransformPoint(Vector3.left * 0.29f));
+                Vector3 gripPommel = worldToRoot.MultiplyPoint3x4(weapon[6].TransformPoint(Vector3.left * 0.19f));
+                Add(backEdge, weaponPoints[0], 0.054f, upAxis, 0.065f, 0.095f);
                 Add(weaponPoints[0], weaponPoints[1], 0.063f, upAxis, 0.13f, 0.17f);
                 Add(weaponPoints[1], weaponPoints[2], 0.077f, upAxis, 0.17f, 0.115f);
                 for (int i = 2; i <= 4; i++) Add(weaponPoints[i], weaponPoints[i + 1], 0.073f);
                 Add(weaponPoints[5], weaponPoints[6], 0.066f, flatAxis, 0.065f, 0.115f);
-                Add(weaponPoints[6], baseClearance, 0.064f, flatAxis, 0.115f, 0.025f);
+                Add(weaponPoints[6], gripPommel, 0.064f, flatAxis, 0.115f, 0.025f);
                 void Add(Vector3 a, Vector3 b, float radius,
                          Vector3 widthAxis = default, float widthStart = 0f, float widthEnd = 0f)
                 {
@@ -981,12 +979,12 @@ namespace AcolyteNanachi
 
             // The index list holds vertex indices, so seen keeps a vertex shared by several
             // triangles from being added twice.
-            foreach (int triangle in mesh.GetTriangles(submesh))
+            foreach (int vertex in mesh.GetTriangles(submesh))
             {
-                if (seen[triangle]) continue;
-                seen[triangle] = true;
-                var weight = weights[triangle]; int jointIndex = build.slots[weight.boneIndex0];
-                if (jointIndex >= 0) groups[jointIndex].Add(triangle);
+                if (seen[vertex]) continue;
+                seen[vertex] = true;
+                var weight = weights[vertex]; int jointIndex = build.slots[weight.boneIndex0];
+                if (jointIndex >= 0) groups[jointIndex].Add(vertex);
             }
             var byHost = new[] { new List<Sample>(), new List<Sample>() };
             for (int jointIndex = 0; jointIndex < groups.Length; jointIndex++)
@@ -1005,7 +1003,7 @@ namespace AcolyteNanachi
                 int count = Mathf.Min(group.Count, SamplesPerJoint[jointIndex % ChainLength]);
                 for (int i = 0; i < count; i++)
                 {
-                    var first = group[farthest]; var weight = weights[first]; var raw = new RawSample { vertex = vertices[first], influences = new List<Influence>(4) };
+                    var picked = group[farthest]; var weight = weights[picked]; var raw = new RawSample { vertex = vertices[picked], influences = new List<Influence>(4) };
                     AddInfluence(weight.boneIndex0, weight.weight0, ref build, ref raw);
                     AddInfluence(weight.boneIndex1, weight.weight1, ref build, ref raw);
                     AddInfluence(weight.boneIndex2, weight.weight2, ref build, ref raw);
