@@ -377,9 +377,9 @@ namespace AcolyteNanachi
         {
             Array.Clear(controls[side], 0, ControlsPerPanel);
             int anchor = panelAnchor[side];
-            // anchorDepth sums depth squared times allowance over the side's samples; worst must
+            // panelDepth sums depth squared times allowance over the side's samples; worst must
             // beat 0.0025 or nothing is solved.
-            float anchorDepth = 0f, worst = .0025f;
+            float panelDepth = 0f, worst = .0025f;
             foreach (Sample sample in samples)
             {
                 if (sample.Side != side)
@@ -387,7 +387,7 @@ namespace AcolyteNanachi
                     continue;
                 }
                 float value = sample.Depth * allowance[sample.Vertex];
-                anchorDepth += value * sample.Depth;
+                panelDepth += value * sample.Depth;
                 worst = Mathf.Max(worst, value);
             }
             if (anchor < 0 || worst <= .0025f)
@@ -403,28 +403,28 @@ namespace AcolyteNanachi
             Matrix4x4 inverseBasis = basis.inverse;
             int bestDirection = -1;
             Vector3 best = Vector3.zero;
-            // A candidate is kept only if it removes more than 1.5% of anchorDepth.
-            float bestScore = anchorDepth * 0.015f;
+            // A candidate is kept only if it removes more than 1.5% of panelDepth.
+            float bestScore = panelDepth * 0.015f;
             for (int direction = 0; direction < 3; direction++)
             {
-                // Three tilts of the backward axis, rotated with the chest and flattened against
-                // the shaft; despite its name, bind is in root space.
+                // Three tilts of the backward axis in root space, rotated with the chest and
+                // flattened against the shaft.
                 float yaw = direction switch { 0 => 0.45f, 1 => -0.55f, _ => 0f };
-                Vector3 bind = Vector3.ProjectOnPlane(chestMotion * new Vector3(0f, yaw, -1f), shaft).normalized;
-                Vector3 anchoredDirection = inverseBasis.MultiplyVector(bind).normalized;
+                Vector3 rootDirection = Vector3.ProjectOnPlane(chestMotion * new Vector3(0f, yaw, -1f), shaft).normalized;
+                Vector3 anchoredDirection = inverseBasis.MultiplyVector(rootDirection).normalized;
                 // Skips a direction the inverse basis collapses, which would give no usable
                 // bind-space push.
                 if (anchoredDirection.sqrMagnitude < .5f)
                 {
                     continue;
                 }
-                BuildControls(side, bind);
+                BuildControls(side, rootDirection);
                 float score = Evaluate(side, anchoredDirection);
-                // Favors the direction chosen last frame by 2.5% of anchorDepth, so near ties do
+                // Favors the direction chosen last frame by 2.5% of panelDepth, so near ties do
                 // not make the cape flicker.
                 if (direction == previousDirection[side])
                 {
-                    score += anchorDepth * 0.025f;
+                    score += panelDepth * 0.025f;
                 }
                 if (score > bestScore)
                 {
@@ -450,7 +450,7 @@ namespace AcolyteNanachi
                 // Evaluate reads scratch, so clearing controls here does not affect the check
                 // below.
                 Array.Clear(controls[side], 0, ControlsPerPanel);
-                if (Evaluate(side, smoothed) > anchorDepth * 0.015f)
+                if (Evaluate(side, smoothed) > panelDepth * 0.015f)
                 {
                     Array.Copy(scratch, controls[side], scratch.Length);
                 }
@@ -597,7 +597,7 @@ namespace AcolyteNanachi
                 // Column from |x| in steps of 0.13, row from y in steps of 0.105, each clamped.
                 // Example: x 0.2, y 0.7 gives column 1 and row 2, so cell 5.
                 Cell = Mathf.Clamp((int)((Mathf.Abs(position.x) - .045f) / .13f), 0, 1) +
-                    2 * Mathf.Clamp((int)((position.y - .48f) / OffsetSmoothTime), 0, 2);
+                    2 * Mathf.Clamp((int)((position.y - .48f) / .105f), 0, 2);
                 BindXY = new Vector2(position.x, position.y);
                 Position = default;
                 Capsule = 0;
@@ -733,10 +733,10 @@ namespace AcolyteNanachi
             {
                 float along = Mathf.Clamp01(Vector3.Dot(point - start, length) * inverseLength);
                 var radial = point - (start + along * length);
-                float allowance = Mathf.Lerp(firstWidth, lastWidth, along);
+                float halfWidth = Mathf.Lerp(firstWidth, lastWidth, along);
                 // Removes the band's share of the radial offset, so inside the band only the
                 // distance perpendicular to it counts.
-                return radial - width * Mathf.Clamp(Vector3.Dot(radial, width), -allowance, allowance);
+                return radial - width * Mathf.Clamp(Vector3.Dot(radial, width), -halfWidth, halfWidth);
             }
 
             /// <summary>
@@ -939,28 +939,28 @@ namespace AcolyteNanachi
                     {
                         continue;
                     }
-                    // texU and texV are the deformed surface's derivatives along bind x and y;
-                    // with z unchanged they form the Jacobian of the deformation.
-                    Vector3 texU = Vector3.right + dx[group];
-                    Vector3 texV = Vector3.up + dy[group];
+                    // derivativeX and derivativeY are the deformed surface's derivatives along bind x
+                    // and y; with z unchanged they form the Jacobian of the deformation.
+                    Vector3 derivativeX = Vector3.right + dx[group];
+                    Vector3 derivativeY = Vector3.up + dy[group];
                     // These three cross products are the Jacobian's cofactor columns, which carry
                     // normals; with no offset they give back the rest normal.
-                    Vector3 geometricNormal = Vector3.Cross(texV, Vector3.forward);
+                    Vector3 geometricNormal = Vector3.Cross(derivativeY, Vector3.forward);
                     // Determinant of the Jacobian; at 0.25 or below the surface is too compressed
                     // or folded and keeps rest shading.
-                    float determinant = Vector3.Dot(texU, geometricNormal);
+                    float determinant = Vector3.Dot(derivativeX, geometricNormal);
                     if (determinant <= .25f)
                     {
                         continue;
                     }
-                    Vector3 tangent = Vector3.Cross(Vector3.forward, texU);
-                    Vector3 bitangent = Vector3.Cross(texU, texV);
+                    Vector3 tangent = Vector3.Cross(Vector3.forward, derivativeX);
+                    Vector3 bitangent = Vector3.Cross(derivativeX, derivativeY);
                     Vector3 normal = (geometricNormal * restNormal.x + tangent * restNormal.y + bitangent * restNormal.z).normalized;
                     // Tangents are carried by the Jacobian itself, then made perpendicular to the
                     // new normal.
-                    Vector3 anchoredTangent = texU * restTangent.x + texV * restTangent.y + Vector3.forward * restTangent.z;
-                    anchoredTangent = Vector3.ProjectOnPlane(anchoredTangent, normal).normalized;
-                    if (normal.sqrMagnitude < .5f || anchoredTangent.sqrMagnitude < .5f)
+                    Vector3 carriedTangent = derivativeX * restTangent.x + derivativeY * restTangent.y + Vector3.forward * restTangent.z;
+                    carriedTangent = Vector3.ProjectOnPlane(carriedTangent, normal).normalized;
+                    if (normal.sqrMagnitude < .5f || carriedTangent.sqrMagnitude < .5f)
                     {
                         continue;
                     }
@@ -968,14 +968,14 @@ namespace AcolyteNanachi
                     // determinant 0.475 gives 0.5, so halfway between rest and bent.
                     float amount = Mathf.SmoothStep(0f, 1f, (determinant - .25f) / .45f);
                     normal = Vector3.Lerp(restNormal, normal, amount).normalized;
-                    anchoredTangent = Vector3.ProjectOnPlane(Vector3.Lerp(restTangent, anchoredTangent, amount), normal).normalized;
-                    if (normal.sqrMagnitude < .5f || anchoredTangent.sqrMagnitude < .5f)
+                    carriedTangent = Vector3.ProjectOnPlane(Vector3.Lerp(restTangent, carriedTangent, amount), normal).normalized;
+                    if (normal.sqrMagnitude < .5f || carriedTangent.sqrMagnitude < .5f)
                     {
                         continue;
                     }
                     normals[vertex] = normal;
                     // Keeps the rest tangent's w so the bitangent's handedness is unchanged.
-                    tangents[vertex] = new Vector4(anchoredTangent.x, anchoredTangent.y, anchoredTangent.z, restTangent.w);
+                    tangents[vertex] = new Vector4(carriedTangent.x, carriedTangent.y, carriedTangent.z, restTangent.w);
                 }
                 // Uploads the whole arrays, including unchanged rest values, without recalculating
                 // bounds.
