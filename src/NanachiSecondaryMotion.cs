@@ -300,8 +300,8 @@ internal sealed class NanachiSecondaryMotion
                 var animatedShift = Vector3.Lerp(-remainingShift, Vector3.zero, blend);
                 var animatedRotation = Quaternion.Slerp(previousRotation, rotation, blend);
                 UpdateTailPitch(animatedRotation, step, immediate: false);
-                var proposedParentShift = animatedShift;
-                var proposedParentRotation = animatedRotation;
+                var guideParentShift = animatedShift;
+                var guideParentRotation = animatedRotation;
                 // Forward kinematics down the chain with two parent frames: the deformed frame the
                 // joint actually hangs from, and an undeformed guide frame that includes the idle
                 // rotation.
@@ -313,20 +313,20 @@ internal sealed class NanachiSecondaryMotion
 
                     // The target tip follows the guide chain, so a parent's lag does not drag the
                     // child's target along with it.
-                    var previousRestPosition = proposedParentShift + proposedParentRotation * Vector3.Scale(restPositions[index], scale);
-                    var idleGuide = proposedParentRotation * restRotations[index] * baseRotations[index] * IdleGuide(index);
-                    var previousRestEnd = previousRestPosition + idleGuide * Vector3.Scale(ends[index], scale);
+                    var guidePosition = guideParentShift + guideParentRotation * Vector3.Scale(restPositions[index], scale);
+                    var guideRotation = guideParentRotation * restRotations[index] * baseRotations[index] * IdleGuide(index);
+                    var guideEnd = guidePosition + guideRotation * Vector3.Scale(ends[index], scale);
                     // Target speed over this substep is the damper's reference, so a steadily
                     // moving target is followed without drag.
-                    var driveVelocity = (previousRestEnd - targets[index]) / step;
-                    targets[index] = previousRestEnd;
+                    var driveVelocity = (guideEnd - targets[index]) / step;
+                    targets[index] = guideEnd;
 
                     var omega = 2f * Mathf.PI * frequencies[index];
                     var stiffness = omega * omega;
                     var dampingTerm = 2f * damping * omega;
                     // Implicit Euler step of a damped spring, stable for any step length. For ear
                     // joint 0 at 3 Hz, stiffness is about 355 and the damping term about 23.4.
-                    var nextVelocity = (velocities[index] + ((previousRestEnd - positions[index]) * (stiffness * step)) +
+                    var nextVelocity = (velocities[index] + ((guideEnd - positions[index]) * (stiffness * step)) +
                         (driveVelocity * (dampingTerm * step))) / (1f + dampingTerm * step + stiffness * step * step);
                     var proposedPosition = positions[index] + nextVelocity * step;
                     var localPosition = proposedPosition - proposedRestPosition;
@@ -341,8 +341,8 @@ internal sealed class NanachiSecondaryMotion
                     // limits feed back into the spring instead of letting it wind up beyond them.
                     velocities[index] = (visibleEnd - positions[index]) / step;
                     positions[index] = visibleEnd;
-                    proposedParentShift = previousRestPosition;
-                    proposedParentRotation = idleGuide;
+                    guideParentShift = guidePosition;
+                    guideParentRotation = guideRotation;
                     animatedShift = proposedRestPosition;
                     animatedRotation = deformedRotation;
                 }
@@ -376,12 +376,12 @@ internal sealed class NanachiSecondaryMotion
             }
             else
             {
-                var calm = time - joint * 0.38f;
+                var calmTime = time - joint * 0.38f;
                 // The tail sway amplitude cycles between 0.25 and 1 every 8.6 s, and each joint
                 // lags its parent by 0.38 s.
                 var envelope = 0.25f + 0.75f * Mathf.Pow(Mathf.Sin(Mathf.PI * time / 8.6f), 2f);
-                yaw = (3.6f + 1.95f * joint) * envelope * Mathf.Sin(2f * Mathf.PI * calm / 5.8f);
-                var breathing = 0.5f - 0.5f * Mathf.Cos(2f * Mathf.PI * calm / 6.7f);
+                yaw = (3.6f + 1.95f * joint) * envelope * Mathf.Sin(2f * Mathf.PI * calmTime / 5.8f);
+                var breathing = 0.5f - 0.5f * Mathf.Cos(2f * Mathf.PI * calmTime / 6.7f);
                 pitch = (joint == 0 ? 0.8f : joint == 1 ? -1.8f : 3f) * breathing;
                 var gallopTime = (float)runPhase - joint * 0.85f;
                 var gallopPitch = (4.5f + 3.25f * joint) * Mathf.Sin(gallopTime);
