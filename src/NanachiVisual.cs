@@ -324,16 +324,16 @@ namespace AcolyteNanachi {
             foreach (var part in asset.Parts) {
                 var capeIndex = Array.FindIndex(part.Materials, material => material.name == "Nanachi hat_fur");
                 if (capeIndex < 0) continue;
-                var gameBones = bones.ToDictionary(bone => bone.name, StringComparer.Ordinal);
-                var weaponBones = weaponDrivers.ToDictionary(pair => pair.Item2.name, pair => pair.Item1, StringComparer.Ordinal);
+                var donorBones = bones.ToDictionary(bone => bone.name, StringComparer.Ordinal);
+                var weaponBones = weaponDrivers.ToDictionary(pair => pair.Game.name, pair => pair.Visual, StringComparer.Ordinal);
                 var weapon = new[] { "weapon_top_M_09", "weapon_top_M_04", "weapon_top_M", "spear_M_00", "weapon_bot_M", "weapon_bot_M_03", "weapon_bot_M_07" };
                 var collider = weapon.All(weaponBones.ContainsKey)
                     ? weapon.Select(name => weaponBones[name]).ToArray()
                     : null;
-                cape = NanachiCape.TryCreate(transform, gameBones, collider, part.Mesh, capeIndex, bones);
+                cape = NanachiCape.TryCreate(transform, donorBones, collider, part.Mesh, capeIndex, bones);
                 if (cape == null || collider == null) break;
                 var renderer = visualRenderers.Single(item => item.sharedMesh == part.Mesh);
-                capeContact = new NanachiCapeContact(transform, renderer, collider, gameBones, ReadCapeAllowMask(part.Mesh.vertexCount));
+                capeContact = new NanachiCapeContact(transform, renderer, collider, donorBones, ReadCapeAllowMask(part.Mesh.vertexCount));
                 break;
             }
             // A missing cape only logs; the model still attaches.
