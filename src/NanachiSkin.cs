@@ -33,10 +33,8 @@ public sealed class NanachiSkinPlugin : BaseUnityPlugin
         {
             // WaitForCompletion blocks until each prefab is loaded, so the checks below run on
             // loaded assets.
-            var bodyHandle = Addressables.LoadAssetAsync<GameObject>(AcolyteAssets + "AcolyteBody.prefab");
-            var body = bodyHandle.WaitForCompletion();
-            var displayHandle = Addressables.LoadAssetAsync<GameObject>(AcolyteAssets + "AcolyteDisplay.prefab");
-            var display = displayHandle.WaitForCompletion();
+            var body = Addressables.LoadAssetAsync<GameObject>(AcolyteAssets + "AcolyteBody.prefab").WaitForCompletion();
+            var display = Addressables.LoadAssetAsync<GameObject>(AcolyteAssets + "AcolyteDisplay.prefab").WaitForCompletion();
             // Every component the later steps dereference is checked here, and any mismatch logs
             // an error and returns.
             if (!body || !display || !body.TryGetComponent<ModelLocator>(out var locator) ||
@@ -71,9 +69,9 @@ public sealed class NanachiSkinPlugin : BaseUnityPlugin
                 return;
             }
             var lobbyMatched = lobbyRenderers.Length > 0 && NanachiVisual.SetReference(lobbyModel.gameObject, true);
-            var characterDisplay = locator.modelTransform.GetComponent<CharacterModel>() ??
+            var characterModel = locator.modelTransform.GetComponent<CharacterModel>() ??
                 locator.modelTransform.GetComponentInChildren<CharacterModel>(true);
-            if (characterDisplay) NanachiItemDisplays.PreparePrefab(characterDisplay, swap.acolyteModel);
+            if (characterModel) NanachiItemDisplays.PreparePrefab(characterModel, swap.acolyteModel);
             if (lobbyMatched) NanachiItemDisplays.PreparePrefab(lobbyModel, lobbyModel.gameObject);
             if (!lobbyMatched) Logger.LogWarning("The lobby rig could not be mapped; the lobby will show the original Acolyte model.");
             // The first existing skin serves as the base for the new skin.
