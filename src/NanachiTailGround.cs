@@ -88,10 +88,9 @@ internal sealed class NanachiTailGround
         LastCorrection = 0f;
         // The negated test also rejects a NaN time step.
         if (!(dt > 0f) || samples.Length == 0) return false;
-        float minimumScale = .1f;
         // A uniform scale s gives a lossy scale of length s times the square root of 3, so this
         // recovers s, floored at 0.1.
-        float scale = Mathf.Max(minimumScale, joint.lossyScale.magnitude / Mathf.Sqrt(3f));
+        float scale = Mathf.Max(.1f, joint.lossyScale.magnitude / Mathf.Sqrt(3f));
         float margin = .018f * scale;
         planeCount = 0;
         if (displayFloor) planes[planeCount++] = new Plane(model.up, model.position);
